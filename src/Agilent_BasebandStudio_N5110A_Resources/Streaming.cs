@@ -228,6 +228,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
                 if (this.IsN5101Initialized && !this.IsStreaming())
                 {
                     m_hgAccessor.MarkerOffset = v;
+                    this.MarkerConfiguration.Offset = v;
                 }
             }
         }
@@ -1232,7 +1233,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 
         private bool IsStreamDoneReading()
         {
-            if ((TerminationType.Continuous == this.LoopType) || ((this.m_Control.startControl == StartControl.Trigger) && (this.m_Control.onWfmEnd == TerminationType.Stop_arm)))
+            if ((TerminationType.Continuous == this.LoopType) || ((this.m_Control.startControl == StartControl.HW) && (this.m_Control.onWfmEnd == TerminationType.Stop_arm)))
             {
                 return false;
             }
@@ -1458,7 +1459,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 
         public bool SetMarkerPulse(int Mkr, ulong period, ulong startSample, ulong pulseWidth)
         {
-            if (Mkr > this.MarkerConfiguration.Pulse_period.Length)
+            if (Mkr >= this.MarkerConfiguration.Pulse_period.Length)
             {
                 return false;
             }

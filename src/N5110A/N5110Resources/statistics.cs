@@ -93,6 +93,15 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 		}
 
 		/// <summary>
+		/// This method should be called after a stream has completed.
+		/// </summary>
+		public void Stop()
+		{
+			stopTime	 = DateTime.Now;
+			streamTime	 = stopTime - startTime;
+		}
+
+		/// <summary>
 		/// This reset stats method is private so you can clearly
 		/// see in the constructor and start method what is being reset.
 		/// </summary>

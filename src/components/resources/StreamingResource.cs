@@ -1,6 +1,5 @@
 using Agilent.BasebandStudio.N5110A.Svc;
 
-using Agilent.BasebandStudio.Msg2;
 using Agilent.BasebandStudio.Msg2.Resources;
 
 using Agilent.BasebandStudio.Resources;
