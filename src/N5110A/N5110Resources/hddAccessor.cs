@@ -30,7 +30,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 				m_fullName = value;
 				m_isPadded = false;
 				m_numOfSamples = 0;
-				if(value != null && value.Length > 0 && File.Exists(value))
+				if(File.Exists(value))
 				{
 					m_numOfSamples = new FileInfo(value).Length / bytesPerSample;
 				}
@@ -64,7 +64,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 		{
 			get
 			{
-				if(m_fullName == null || m_fullName.Length == 0)
+				if(String.IsNullOrEmpty(m_fullName))
 				{
 					return string.Empty;
 				}
