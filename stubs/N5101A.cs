@@ -87,7 +87,6 @@ namespace Agilent.BasebandStudio.N5101A
 		public readonly N5101AFlash Flash;
 		private Hashtable m_registers = new Hashtable();
 		private bool m_isOpen = true;
-		private string m_image;
 
 		internal N5101ASession(string address)
 		{
@@ -124,8 +123,7 @@ namespace Agilent.BasebandStudio.N5101A
 		/// </summary>
 		public bool LoadImage(string imageName)
 		{
-			m_image = imageName;
-			return m_isOpen && !String.IsNullOrEmpty(m_image);
+			return m_isOpen && !String.IsNullOrEmpty(imageName);
 		}
 
 		/// <summary>
