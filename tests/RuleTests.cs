@@ -25,6 +25,36 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 		}
 
 		[Fact]
+		public void SimulatedStreamsRunOnEveryStartAndEndWhenStopped()
+		{
+			System.Collections.ArrayList statuses = new System.Collections.ArrayList();
+			Streaming s = JobTests.NewStreaming(statuses);
+			AutoResetEvent completed = new AutoResetEvent(false);
+			s.CompletedEvent += delegate { completed.Set(); };
+			s.LoopType = TerminationType.Count;
+			s.LoopCount = 3;
+			s.WaveformFullName = JobTests.Waveform(4096);
+			for (int i = 0; i < 2; i++)
+			{
+				lock (statuses) { statuses.Clear(); }
+				Assert.Equal(0, s.Start());
+				Assert.True(completed.WaitOne(30000));
+				Assert.Contains("Streaming... Looped 1 times.", statuses.ToArray());
+				Assert.Contains("Done Streaming.", statuses.ToArray());
+				Assert.DoesNotContain("ERROR! Failed to precharge PC buffers.", statuses.ToArray());
+				Assert.True(s.IsComplete());
+				Assert.False(s.IsStreaming());
+			}
+
+			s.LoopType = TerminationType.Continuous;
+			Assert.Equal(0, s.Start());
+			Assert.True(SpinWait.SpinUntil(s.IsStreaming, 30000));
+			Assert.True(s.Stop());
+			Assert.True(completed.WaitOne(30000));
+			Assert.False(s.IsStreaming());
+		}
+
+		[Fact]
 		public void AverageRateIsTakenOverTheStreamTime()
 		{
 			statistics stats = new statistics();

@@ -1237,15 +1237,15 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             {
                 return false;
             }
+            if (this.m_isSimMode)
+            {
+                return (this.m_loops >= 1L);
+            }
             if (this.IsComplete())
             {
                 this.cleanup();
                 m_StopSignaled = true;
                 return true;
-            }
-            if (this.m_isSimMode)
-            {
-                return (this.m_loops >= 1L);
             }
             return (this.m_loops >= this.InternalLoopCount);
         }
@@ -1326,6 +1326,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
                 }
             }
             this.resetSand();
+            m_isStreaming = false;
             this.m_hgAccessor.IsTestRun = false;
         }
 
