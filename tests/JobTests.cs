@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using Agilent.BasebandStudio.IOConfig;
@@ -90,6 +91,14 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 			Assert.True(s.IsStreamSimulated);
 			Assert.Contains("Invalid license, or no license", statuses.ToArray());
 			Assert.False(s.SetN5101ASourcePairFile(pairFile + ".missing"));
+
+			using (FileStream fs = File.Create(pairFile))
+			{
+				BinaryFormatter formatter = new BinaryFormatter();
+				formatter.Serialize(fs, typeof(Streaming).Assembly.GetName().Version.ToString());
+				formatter.Serialize(fs, new ArrayList());
+			}
+			Assert.Throws<SerializationException>(() => s.SetN5101ASourcePairFile(pairFile));
 		}
 
 		[Fact]
@@ -141,6 +150,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 			s.LastSample = LastSample.LastSamp;
 			s.TriggerStartPolarity = false;
 			s.TriggerUnderflowPolarity = false;
+			s.SampleRate = 2e6;
 			string setup = Path.GetTempFileName();
 			Assert.True(s.SaveFile(setup));
 
@@ -161,12 +171,29 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 			Assert.False(t.TriggerStartPolarity);
 			Assert.False(t.TriggerUnderflowPolarity);
 			Assert.True(t.TriggerReadyPolarity);
+			t.Amplitude = -10;
+			t.Frequency = 1e9;
+			Assert.Equal(new double[] { 2e6, -10, 1e9 }, new double[] { t.SampleRate, t.GetStoredAmplitude(), t.GetStoredFrequency() });
 
 			t.NewFile();
 			Assert.Equal(TerminationType.Stop, t.LoopType);
 			Assert.Equal(LastSample.Zero, t.LastSample);
 			Assert.Equal(-1, t.MarkerConfiguration.GetAlcHold);
 			Assert.False(t.OpenFile(setup + ".missing"));
+
+			s.MarkerConfiguration = new OtherMarkers();
+			string other = Path.GetTempFileName();
+			Assert.True(s.SaveFile(other));
+			Assert.False(t.OpenFile(other));
+			Assert.IsType<MarkerStruct.MarkerConfiguration>(t.MarkerConfiguration);
+		}
+
+		/// <summary>
+		/// A marker configuration of a type that setups are not written with.
+		/// </summary>
+		[Serializable]
+		public class OtherMarkers : MarkerStruct.MarkerConfiguration
+		{
 		}
 
 		[Fact]

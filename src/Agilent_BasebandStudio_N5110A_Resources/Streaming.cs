@@ -48,11 +48,11 @@ namespace Agilent.BasebandStudio.N5110A.Resources
         private static int m_numPages = 0x11;
         private bool m_isReady;
         private double m_rateMin;
-        private double m_rateMax;
-        private double m_ampMin;
-        private double m_ampMax;
+        private double m_rateMax = double.MaxValue;
+        private double m_ampMin = double.MinValue;
+        private double m_ampMax = double.MaxValue;
         private double m_freqMin;
-        private double m_freqMax;
+        private double m_freqMax = double.MaxValue;
 
         public event ReadyEventHandler ReadyEvent
         {
@@ -614,6 +614,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
                     lastPair.Attributes = FileAttributes.Hidden;
                     fis = lastPair.Open(FileMode.Open);
                     IFormatter formatter = new BinaryFormatter();
+                    formatter.Binder = new FileBinder(typeof(string), typeof(MercurySourcePairAddress));
                     if (Assembly.GetExecutingAssembly().GetName().Version.ToString().Equals(formatter.Deserialize(fis)))
                     {
                         MercurySourcePairAddress address = (MercurySourcePairAddress)formatter.Deserialize(fis);
@@ -727,6 +728,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             fileInfo.Attributes = FileAttributes.Hidden;
             FileStream pairSettingsStream = fileInfo.Open(FileMode.OpenOrCreate);
             IFormatter formatter = new BinaryFormatter();
+            formatter.Binder = new FileBinder(typeof(string), typeof(MercurySourcePairAddress));
             String assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             if (assemblyVersion.Equals(formatter.Deserialize(pairSettingsStream)))
             {
@@ -1693,6 +1695,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             try
             {
                 IFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new FileBinder(typeof(string), typeof(double), typeof(StartControl), typeof(TerminationType), typeof(ulong), typeof(Agilent.BasebandStudio.N5110A.Resources.LastSample), typeof(MarkerStruct.MarkerConfiguration), typeof(bool));
                 this.WaveformFullName = (string)formatter.Deserialize(s);
                 this.SampleRate = (double)formatter.Deserialize(s);
                 this.Amplitude = (double)formatter.Deserialize(s);
@@ -1714,6 +1717,32 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             catch (SerializationException ex)
             {
                 Console.WriteLine(ex.Message);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Lets a setup or pair file build only the types that it is written with.
+        /// </summary>
+        private class FileBinder : SerializationBinder
+        {
+            private Type[] m_types;
+
+            internal FileBinder(params Type[] types)
+            {
+                this.m_types = types;
+            }
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                foreach (Type type in this.m_types)
+                {
+                    if (type.FullName == typeName)
+                    {
+                        return type;
+                    }
+                }
+                throw new SerializationException("The file holds a " + typeName + ", which it is not written with.");
             }
         }
     }
