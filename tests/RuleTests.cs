@@ -90,6 +90,46 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 		}
 
 		[Fact]
+		public void TransfersThatFailToStartGiveNoResult()
+		{
+			FailingHose hose = new FailingHose();
+			hose.WaveformFullName = JobTests.Waveform(4);
+			hose.openHose(16);
+			PCBuffer buffer = new PCBuffer(16, 3, hose, hose, null);
+			IAsyncResult first = buffer.push();
+			buffer.finalizePush(ref first);
+			hose.Fails = true;
+			Assert.Null(buffer.push());
+			hose.Fails = false;
+			Assert.NotNull(buffer.push());
+			bool isEOS = false;
+			Assert.Null(buffer.pop(ref isEOS));
+			Assert.False(isEOS);
+		}
+
+		/// <summary>
+		/// A disk hose whose reads fail with an I/O error while Fails is set, and whose sends always do.
+		/// </summary>
+		internal class FailingHose : hddAccessor
+		{
+			internal bool Fails;
+
+			internal override IAsyncResult StreamTo(bufPage pg)
+			{
+				if (Fails)
+				{
+					throw new System.IO.IOException("The disk could not be read.");
+				}
+				return base.StreamTo(pg);
+			}
+
+			internal override IAsyncResult StreamFrom(bufPage pg)
+			{
+				throw new System.IO.IOException("The device did not take the page.");
+			}
+		}
+
+		[Fact]
 		public void DiskReadsStartAgainAfterTheEnd()
 		{
 			hddAccessor hdd = new hddAccessor();

@@ -135,6 +135,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 			{
 				System.Console.WriteLine("Read past the end of file.");
 				System.Console.WriteLine(readingPastEof.Message);
+				r = null;
 			}
 
 			return r;
@@ -187,6 +188,8 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 			catch(System.IO.IOException readingPastEof)
 			{
 				System.Console.WriteLine(readingPastEof.Message);
+				isEOS = false;
+				r = null;
 			}
 			return r;
 		}
