@@ -170,7 +170,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 
         internal void OnStatus(StatusArgs hgEvent)
         {
-            if ((this.m_statusHandler != null) && (this.m_statusHandler != null))
+            if (this.m_statusHandler != null)
             {
                 this.m_statusHandler(this, hgEvent);
             }
@@ -241,7 +241,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             }
             set
             {
-                this.MarkerConfiguration.SFormat = Convert.ToInt16((object)value);
+                this.MarkerConfiguration.SFormat = Convert.ToInt16(value);
             }
         }
 
@@ -701,8 +701,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
                     return null;
                 }
                 HardDiscStreamerAddress addr = new HardDiscStreamerAddress(((Resource)this.N5101SourcePair.Mercury).Address, this.N5101SourcePair.MessengerSource.Address.VisaResourceName);
-                HardDiscStreamerResource cfg = new HardDiscStreamerResource(addr);
-                return cfg;
+                return new HardDiscStreamerResource(addr);
             }
             set
             {
@@ -719,7 +718,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 
         public bool SetN5101ASourcePairFile(string filename)
         {
-            FileInfo fileInfo = new FileInfo(@filename);
+            FileInfo fileInfo = new FileInfo(filename);
             if (!fileInfo.Exists)
             {
                 return false;
@@ -881,7 +880,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             m_StopSignaled = false;
             this.LoopType = TerminationType.Stop;
             this.InternalLoopCount = 1L;
-            this.LastSample = Agilent.BasebandStudio.N5110A.Resources.LastSample.Zero;
+            this.LastSample = LastSample.Zero;
             this.TriggerStartSource = StartControl.SW;
             this.TriggerReadyPolarity = true;
             this.TriggerStartPolarity = true;
@@ -1376,7 +1375,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             }
             catch (Exception ex)
             {
-                MessageBox.Show(ex.ToString(), Thread.CurrentThread.Name.ToString());
+                MessageBox.Show(ex.ToString(), Thread.CurrentThread.Name);
                 MessageBox.Show(ex.StackTrace, ex.Source);
             }
         }
@@ -1403,8 +1402,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 
         public bool SetMarkerType(int Mkr, MarkerType type)
         {
-            MarkerType local1 = type;
-            switch (local1)
+            switch (type)
             {
                 case MarkerType.StartSample:
                 {
@@ -1485,8 +1483,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
         {
             try
             {
-                MarkerSpecFunc local1 = type;
-                switch (local1)
+                switch (type)
                 {
                     case MarkerSpecFunc.ALCHold:
                     {
@@ -1608,7 +1605,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
         public bool OpenFile(string filename)
         {
             bool v = false;
-            FileInfo fileInfo = new FileInfo(@filename);
+            FileInfo fileInfo = new FileInfo(filename);
             if (!fileInfo.Exists)
             {
                 return v;
@@ -1616,9 +1613,8 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             Stream fs = null;
             try
             {
-                FileStream fis = fileInfo.Open(FileMode.Open);
-                fs = fis;
-                if (fis != null)
+                fs = fileInfo.Open(FileMode.Open);
+                if (fs != null)
                 {
                     this.deserialize(fs);
                     v = true;
@@ -1641,10 +1637,9 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 
         public bool SaveFile(string filename)
         {
-            FileInfo fileInfo = new FileInfo(@filename);
-            FileStream fos = fileInfo.Open(FileMode.OpenOrCreate);
-            Stream fs = fos;
-            if (fos == null)
+            FileInfo fileInfo = new FileInfo(filename);
+            Stream fs = fileInfo.Open(FileMode.OpenOrCreate);
+            if (fs == null)
             {
                 return false;
             }
@@ -1655,9 +1650,9 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 
         public void NewFile()
         {
-            Assembly m_assembly = Assembly.GetExecutingAssembly();
+            Assembly assembly = Assembly.GetExecutingAssembly();
             string resourcename = "Agilent.BasebandStudio.N5110A.Resources.defaultSetup.bss";
-            Stream fs = m_assembly.GetManifestResourceStream(resourcename);
+            Stream fs = assembly.GetManifestResourceStream(resourcename);
             if (fs == null)
             {
                 throw new Exception("failed to open default configuration.");
@@ -1695,7 +1690,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             try
             {
                 IFormatter formatter = new BinaryFormatter();
-                formatter.Binder = new FileBinder(typeof(string), typeof(double), typeof(StartControl), typeof(TerminationType), typeof(ulong), typeof(Agilent.BasebandStudio.N5110A.Resources.LastSample), typeof(MarkerStruct.MarkerConfiguration), typeof(bool));
+                formatter.Binder = new FileBinder(typeof(string), typeof(double), typeof(StartControl), typeof(TerminationType), typeof(ulong), typeof(LastSample), typeof(MarkerStruct.MarkerConfiguration), typeof(bool));
                 this.WaveformFullName = (string)formatter.Deserialize(s);
                 this.SampleRate = (double)formatter.Deserialize(s);
                 this.Amplitude = (double)formatter.Deserialize(s);
@@ -1703,7 +1698,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
                 this.TriggerStartSource = (StartControl)formatter.Deserialize(s);
                 this.LoopType = (TerminationType)formatter.Deserialize(s);
                 this.LoopCount = (ulong)formatter.Deserialize(s);
-                this.LastSample = (Agilent.BasebandStudio.N5110A.Resources.LastSample)formatter.Deserialize(s);
+                this.LastSample = (LastSample)formatter.Deserialize(s);
                 this.MarkerConfiguration = (MarkerStruct.MarkerConfiguration)formatter.Deserialize(s);
                 this.TriggerReadyPolarity = (bool)formatter.Deserialize(s);
                 this.TriggerStartPolarity = (bool)formatter.Deserialize(s);

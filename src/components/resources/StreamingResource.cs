@@ -38,7 +38,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 
 				foreach (MercurySourcePairResource option in m_resourceList)
 				{
-					m_resrcNames[i++] = ((Resource)option.Mercury).Name + " " + option.MessengerSource.Address.VisaResourceName;;
+					m_resrcNames[i++] = ((Resource)option.Mercury).Name + " " + option.MessengerSource.Address.VisaResourceName;
 				}
 			}
 
