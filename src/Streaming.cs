@@ -45,7 +45,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
         private static bool m_isStreaming = false;
         private static bool bLoadImage = true;
         private static int m_pgSize = 0x400000;
-        private static int m_numPages = 0x11;
+        private static int m_numPages = 17;
         private bool m_isReady;
         private double m_rateMin;
         private double m_rateMax = double.MaxValue;
@@ -224,7 +224,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             set
             {
                 int v = Math.Max(-1000, value);
-                v = Math.Min(0x3e8, v);
+                v = Math.Min(1000, v);
                 if (this.IsN5101Initialized && !this.IsStreaming())
                 {
                     m_hgAccessor.MarkerOffset = v;
@@ -415,7 +415,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
                 {
                     throw new Exception("PC buffer not created, could not open file.");
                 }
-                if (m_hdd.NumOfSamples > 0L)
+                if (m_hdd.NumOfSamples > 0)
                 {
                     try
                     {
@@ -482,7 +482,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
                 this.m_Control.onWfmEnd = value;
                 if ((TerminationType.Stop == this.m_Control.onWfmEnd) || (TerminationType.Stop_arm == this.m_Control.onWfmEnd))
                 {
-                    this.InternalLoopCount = 1L;
+                    this.InternalLoopCount = 1;
                 }
                 else if (TerminationType.Continuous == this.m_Control.onWfmEnd)
                 {
@@ -873,19 +873,19 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             this.MarkerConfiguration = new MarkerStruct.MarkerConfiguration();
             this.m_streamStats = new statistics();
             this.m_sampleRate = 1000000.0;
-            this.m_Control.cust_loops = 1L;
+            this.m_Control.cust_loops = 1;
             this.N5101SourcePair = this.LastPairInfo;
             this.m_isReady = false;
             m_isStreaming = false;
             m_StopSignaled = false;
             this.LoopType = TerminationType.Stop;
-            this.InternalLoopCount = 1L;
+            this.InternalLoopCount = 1;
             this.LastSample = LastSample.Zero;
             this.TriggerStartSource = StartControl.SW;
             this.TriggerReadyPolarity = true;
             this.TriggerStartPolarity = true;
             this.TriggerUnderflowPolarity = true;
-            this.m_loops = 0L;
+            this.m_loops = 0;
         }
 
         public void Dispose()
@@ -982,9 +982,9 @@ namespace Agilent.BasebandStudio.N5110A.Resources
         private void configurePairFailed(string reason)
         {
             this.OnStatus(reason);
-            Thread.Sleep(0x5dc);
+            Thread.Sleep(1500);
             this.OnStatus("Reverting to simulated mode.");
-            Thread.Sleep(0x5dc);
+            Thread.Sleep(1500);
             this.m_isSimMode = true;
             this.N5101SourcePair = null;
         }
@@ -1089,9 +1089,9 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 
         private bool preloadBuffers()
         {
-            this.m_loops = 0L;
+            this.m_loops = 0;
             this.m_isReady = false;
-            if (this.WaveformDuration == 0L)
+            if (this.WaveformDuration == 0)
             {
                 return false;
             }
@@ -1139,7 +1139,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             }
             this.m_buffer.ResetBuffer();
             this.m_hdd.reset();
-            ulong loopCount = 0L;
+            ulong loopCount = 0;
             string status = ".";
             for (int i = 0; i < (m_numPages - 1); i++)
             {
@@ -1240,7 +1240,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             }
             if (this.m_isSimMode)
             {
-                return (this.m_loops >= 1L);
+                return (this.m_loops >= 1);
             }
             if (this.IsComplete())
             {
@@ -1358,7 +1358,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
                     this.cleanup();
                 }
                 this.resetSand();
-                this.m_loops = 0L;
+                this.m_loops = 0;
                 m_StopSignaled = false;
                 this.preloadBuffers();
                 if (this.IsUnderFlow())
@@ -1406,7 +1406,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             {
                 case MarkerType.StartSample:
                 {
-                    this.SetMarkerPulse(Mkr, ulong.MaxValue, 1L, 1L);
+                    this.SetMarkerPulse(Mkr, ulong.MaxValue, 1, 1);
                     this.MarkerConfiguration.Mkr[Mkr] = Convert.ToInt16(type);
                     break;
                 }
@@ -1454,7 +1454,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 
         public bool SetMarkerSpecific(int Mkr, ulong sampNum)
         {
-            this.SetMarkerPulse(Mkr, ulong.MaxValue, sampNum, 1L);
+            this.SetMarkerPulse(Mkr, ulong.MaxValue, sampNum, 1);
             return this.SetMarkerType(Mkr, MarkerType.SpecificSample);
         }
 
@@ -1583,7 +1583,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             m_StopSignaled = true;
             if ((!bSingleThread && (this.m_thread != null)) && this.m_thread.IsAlive)
             {
-                if (!this.m_thread.Join(0x3a98))
+                if (!this.m_thread.Join(15000))
                 {
                     this.configurePairFailed("An error occured while attemping to stop.");
                     this.m_thread = null;
