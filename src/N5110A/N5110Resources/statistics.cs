@@ -72,7 +72,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 					return 0.0;
 				}
 				return Convert.ToDouble(samplesSent, NumberFormatInfo.InvariantInfo)
-                        /(1e6*Convert.ToDouble(streamTime.TotalSeconds,NumberFormatInfo.InvariantInfo));
+                        /(1e6*streamTime.TotalSeconds);
 			}
 		}
 
