@@ -46,6 +46,12 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 			return s;
 		}
 
+		/// <summary>Statuses so far; the streaming thread may still be adding to them.</summary>
+		internal static object[] Seen(ArrayList statuses)
+		{
+			lock (statuses) { return statuses.ToArray(); }
+		}
+
 		[Fact]
 		public void FindingHardwareListsThePairsAndGivesTheSelectedOne()
 		{
@@ -132,7 +138,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 			Assert.Equal(0, s.Start());
 			Assert.True(completed.WaitOne(30000));
 			Assert.True(s.IsComplete());
-			Assert.Contains("Done Streaming.", statuses.ToArray());
+			Assert.Contains("Done Streaming.", Seen(statuses));
 		}
 
 		[Fact]

@@ -39,9 +39,9 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 				lock (statuses) { statuses.Clear(); }
 				Assert.Equal(0, s.Start());
 				Assert.True(completed.WaitOne(30000));
-				Assert.Contains("Streaming... Looped 1 times.", statuses.ToArray());
-				Assert.Contains("Done Streaming.", statuses.ToArray());
-				Assert.DoesNotContain("ERROR! Failed to precharge PC buffers.", statuses.ToArray());
+				Assert.Contains("Streaming... Looped 1 times.", JobTests.Seen(statuses));
+				Assert.Contains("Done Streaming.", JobTests.Seen(statuses));
+				Assert.DoesNotContain("ERROR! Failed to precharge PC buffers.", JobTests.Seen(statuses));
 				Assert.True(s.IsComplete());
 				Assert.False(s.IsStreaming());
 			}
