@@ -39,9 +39,10 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 				lock (statuses) { statuses.Clear(); }
 				Assert.Equal(0, s.Start());
 				Assert.True(completed.WaitOne(30000));
-				Assert.Contains("Streaming... Looped 1 times.", JobTests.Seen(statuses));
-				Assert.Contains("Done Streaming.", JobTests.Seen(statuses));
-				Assert.DoesNotContain("ERROR! Failed to precharge PC buffers.", JobTests.Seen(statuses));
+				object[] seen = JobTests.Seen(statuses);
+				Assert.Contains("Streaming... Looped 1 times.", seen);
+				Assert.Contains("Done Streaming.", seen);
+				Assert.DoesNotContain("ERROR! Failed to precharge PC buffers.", seen);
 				Assert.True(s.IsComplete());
 				Assert.False(s.IsStreaming());
 			}
