@@ -1581,9 +1581,10 @@ namespace Agilent.BasebandStudio.N5110A.Resources
                 return true;
             }
             m_StopSignaled = true;
-            if ((!bSingleThread && (this.m_thread != null)) && this.m_thread.IsAlive)
+            Thread thread = this.m_thread;
+            if ((!bSingleThread && (thread != null)) && thread.IsAlive)
             {
-                if (!this.m_thread.Join(15000))
+                if (!thread.Join(15000))
                 {
                     this.configurePairFailed("An error occured while attemping to stop.");
                     this.m_thread = null;
