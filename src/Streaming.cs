@@ -1368,7 +1368,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
                 this.OnCompletedEvent(EventArgs.Empty);
                 this.TriggerStartSource = StartControl.SW;
                 this.OnStatus(" ");
-                if (!bSingleThread && (this.m_thread != null))
+                if (!bSingleThread && (this.m_thread == Thread.CurrentThread))
                 {
                     this.m_thread = null;
                 }

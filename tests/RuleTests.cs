@@ -53,6 +53,24 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 			Assert.True(s.Stop());
 			Assert.True(completed.WaitOne(30000));
 			Assert.False(s.IsStreaming());
+
+			s.LoopType = TerminationType.Stop;
+			bool restart = true;
+			s.CompletedEvent += delegate
+			{
+				if (restart)
+				{
+					restart = false;
+					s.LoopType = TerminationType.Continuous;
+					s.Start();
+				}
+			};
+			Assert.Equal(0, s.Start());
+			Assert.True(completed.WaitOne(30000));
+			Assert.True(SpinWait.SpinUntil(s.IsStreaming, 30000));
+			Thread.Sleep(500);
+			Assert.True(s.Stop());
+			Assert.False(s.IsStreaming());
 		}
 
 		[Fact]
