@@ -1644,9 +1644,9 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             {
                 return false;
             }
-            this.serialize(fs);
+            bool saved = this.serialize(fs);
             fs.Close();
-            return true;
+            return saved;
         }
 
         public void NewFile()
@@ -1661,7 +1661,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             this.deserialize(fs);
         }
 
-        private void serialize(Stream s)
+        private bool serialize(Stream s)
         {
             try
             {
@@ -1683,7 +1683,9 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             catch (SerializationException ex)
             {
                 Console.WriteLine(ex.Message);
+                return false;
             }
+            return true;
         }
 
         private void deserialize(Stream s)

@@ -192,6 +192,16 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 			Assert.True(s.SaveFile(other));
 			Assert.False(t.OpenFile(other));
 			Assert.IsType<MarkerStruct.MarkerConfiguration>(t.MarkerConfiguration);
+
+			s.MarkerConfiguration = new UnserializableMarkers();
+			Assert.False(s.SaveFile(other));
+		}
+
+		/// <summary>
+		/// A marker configuration that cannot be written to a setup.
+		/// </summary>
+		public class UnserializableMarkers : MarkerStruct.MarkerConfiguration
+		{
 		}
 
 		/// <summary>
