@@ -723,18 +723,27 @@ namespace Agilent.BasebandStudio.N5110A.Resources
             {
                 return false;
             }
-            this.m_isSimMode = false;
             fileInfo.Attributes = FileAttributes.Hidden;
             FileStream pairSettingsStream = fileInfo.Open(FileMode.OpenOrCreate);
-            IFormatter formatter = new BinaryFormatter();
-            formatter.Binder = new FileBinder(typeof(string), typeof(MercurySourcePairAddress));
-            String assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            if (assemblyVersion.Equals(formatter.Deserialize(pairSettingsStream)))
+            bool v = false;
+            try
             {
-                this.N5101SourcePair = new MercurySourcePairResource((MercurySourcePairAddress)formatter.Deserialize(pairSettingsStream));
+                IFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new FileBinder(typeof(string), typeof(MercurySourcePairAddress));
+                String assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                if (assemblyVersion.Equals(formatter.Deserialize(pairSettingsStream)))
+                {
+                    MercurySourcePairAddress address = (MercurySourcePairAddress)formatter.Deserialize(pairSettingsStream);
+                    this.m_isSimMode = false;
+                    this.N5101SourcePair = new MercurySourcePairResource(address);
+                    v = true;
+                }
             }
-            pairSettingsStream.Close();
-            return true;
+            finally
+            {
+                pairSettingsStream.Close();
+            }
+            return v;
         }
 
         private bool checkLicense(bool isSilent)

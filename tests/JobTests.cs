@@ -105,6 +105,16 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 				formatter.Serialize(fs, new ArrayList());
 			}
 			Assert.Throws<SerializationException>(() => s.SetN5101ASourcePairFile(pairFile));
+			File.Open(pairFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+
+			using (FileStream fs = File.Create(pairFile))
+			{
+				BinaryFormatter formatter = new BinaryFormatter();
+				formatter.Serialize(fs, "0.0.0.0");
+				formatter.Serialize(fs, new MercurySourcePairAddress("PXI0::5", Source));
+			}
+			Assert.False(s.SetN5101ASourcePairFile(pairFile));
+			Assert.True(s.IsStreamSimulated);
 		}
 
 		[Fact]
