@@ -55,10 +55,12 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 		[Fact]
 		public void FindingHardwareListsThePairsAndGivesTheSelectedOne()
 		{
+			StreamingResource resources = new StreamingResource();
+			resources.SelectResource = 0;
+			Assert.Null(resources.GetSelectedResource());
 			Environment.SetEnvironmentVariable("N5110A_PAIRS", "PXI0::3=" + Source + ";PXI0::4=GPIB0::19::INSTR");
 			try
 			{
-				StreamingResource resources = new StreamingResource();
 				Assert.Equal(new string[] { "N5101A " + Source, "N5101A GPIB0::19::INSTR" }, resources.GetResourceList());
 				resources.SelectResource = 1;
 				MercurySourcePairResource pair = resources.GetSelectedResource().MercurySourcePair;

@@ -52,6 +52,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
         public HardDiscStreamerResource GetSelectedResource()
         {
 			if (SelectResource < 0
+				|| m_resourceList == null
 				||SelectResource >= m_resourceList.Count 
 				|| m_resourceList[SelectResource] == null)
 			{
