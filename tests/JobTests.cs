@@ -73,6 +73,8 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 			{
 				Environment.SetEnvironmentVariable("N5110A_PAIRS", null);
 			}
+			Assert.Null(resources.GetResourceList());
+			Assert.Equal(-1, resources.SelectResource);
 		}
 
 		[Fact]

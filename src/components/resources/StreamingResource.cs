@@ -27,6 +27,8 @@ namespace Agilent.BasebandStudio.N5110A.Resources
         public string[] GetResourceList()
         {
 			m_resourceList = MercurySourcePairExplorer.Discover() ;
+			m_resrcNames = null;
+			SelectResource = -1;
 
             int i = 0;
 
