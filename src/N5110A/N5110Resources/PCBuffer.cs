@@ -65,6 +65,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 			{
 				m_Pages[i].Dispose();
 			}
+			m_ZeroPage.Dispose();
 		}
 		
 		internal void ResetBuffer()
