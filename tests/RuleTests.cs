@@ -109,6 +109,22 @@ namespace Agilent.BasebandStudio.N5110A.Resources.Tests
 		}
 
 		[Fact]
+		public void SimulatedSendCountsOnlyWhatThePageHolds()
+		{
+			hddAccessor hdd = new hddAccessor();
+			hdd.WaveformFullName = JobTests.Waveform(2);
+			hdd.openHose(16);
+			simulatedAccessor sim = new simulatedAccessor(16);
+			PCBuffer buffer = new PCBuffer(16, 3, hdd, sim, null);
+			IAsyncResult r = buffer.push();
+			buffer.finalizePush(ref r);
+			bool isEOS = false;
+			r = buffer.pop(ref isEOS);
+			Assert.False(buffer.finalizePop(ref r));
+			Assert.Equal(8UL, sim.SamplesWritten);
+		}
+
+		[Fact]
 		public void TransfersThatFailToStartGiveNoResult()
 		{
 			FailingHose hose = new FailingHose();

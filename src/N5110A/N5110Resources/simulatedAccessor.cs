@@ -72,7 +72,7 @@ namespace Agilent.BasebandStudio.N5110A.Resources
 			try
 			{
 				m_memStream.EndWrite(r);
-				m_samples += m_pgSize;
+				m_samples += Convert.ToUInt64(m_memStream.Position);
 			}
 			catch(Exception e)
 			{
